@@ -19,6 +19,7 @@ namespace D88TOOL
 
         private static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             if (args.Length == 1)
             {
                 if (args[0].ToLower() == "-u")
