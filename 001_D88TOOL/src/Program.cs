@@ -28,6 +28,7 @@ namespace D88TOOL
                     Console.WriteLine("        disk.d88 file.bin -ud               (delete file.bin)");
                     Console.WriteLine("        disk.d88 -ul                         (list all files)");
                     Console.WriteLine("        disk.d88 dir -uo             (output all files to dir)");
+                    Console.WriteLine("        disk.d88 dir trk sec -uw      (write all files in dir)");
                     Console.WriteLine("-------------------------------------------------------------");
                     Console.WriteLine("                                  Only For NEC PC-6000 Series");
                     return;
@@ -75,6 +76,11 @@ namespace D88TOOL
                     return;
                 }
                 PasteBAS(args[0], args[1], "BIN", address, 1);
+                return;
+            }
+            if (args.Length == 5 && args[4].ToUpper() == "-UW")
+            {
+                udos.UDOSWriteDir(args[0], args[1], StrToVal(args[2]), StrToVal(args[3]));
                 return;
             }
             // Six arguments ending in -fat go to the raw write. Any other six-argument form falls

@@ -683,8 +683,8 @@ namespace D88TOOL {
                 System.Array.Copy(AllFile[i], 0, SrcFile, 0, DS[i].FileSize);
 
                 try {
-                    string outPath = System.IO.Path.GetFullPath(DirName + "\\" + DS[i].FileName.Replace(" ", ""));
-                    string baseDir = DirName.TrimEnd('\\') + "\\";
+                    string outPath = System.IO.Path.GetFullPath(DirName + System.IO.Path.DirectorySeparatorChar + DS[i].FileName.Replace(" ", ""));
+                    string baseDir = DirName.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                     // The output must land inside DirName and must have a non-empty name. A
                     // directory entry whose name would resolve elsewhere stops the run.
                     if (!outPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase) || outPath.Length <= baseDir.Length) {
