@@ -1004,7 +1004,7 @@ namespace D88TOOL
             {
                 if (dir[e * 16] == 0 || dir[e * 16] == 255) continue;
 
-                byte[] fileName = new byte[11];
+                byte[] fileName = new byte[10];
                 Array.Copy(dir, e * 16, fileName, 0, 6);
                 // Prints names as 6.3, inserting 46 ('.') between the body and extension bytes.
                 fileName[6] = 46;
