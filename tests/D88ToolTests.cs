@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using D88CS;
 using Xunit;
+using static Tests.TestData;
 
 namespace Tests
 {
@@ -18,11 +19,13 @@ namespace Tests
 
         static string Text(byte[] bytes) => new string(bytes.Select(b => (char)b).ToArray());
 
-        static byte[] Bytes(int count, int seed)
+        [Fact]
+        public void StartsInAProcessOfItsOwn()
         {
-            var data = new byte[count];
-            new Random(seed).NextBytes(data);
-            return data;
+            using var dir = new TempDir();
+            var d88tool = typeof(D88TOOL.Program).Assembly;
+            Assert.Contains("[x.d88]をBASICフォーマットで作成しました.", dir.Start(d88tool, "x.d88", "-1dbas"));
+            Assert.Contains("Cluser (0/68)", dir.Start(d88tool, "x.d88", "-files"));
         }
 
         [Theory]
