@@ -12,7 +12,7 @@ namespace D88CS
     static class D88
     {
         /// <summary>
-        /// Sectors transferred by the last write, and the track and sector it ended on.
+        /// Sectors moved by the last write or read, and the track and sector it ended on.
         /// </summary>
         public static int SectorTotal;
         public static int TrackEnd;
