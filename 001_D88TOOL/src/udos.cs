@@ -416,8 +416,7 @@ namespace D88TOOL {
                 Console.WriteLine(s);
             }
             Console.WriteLine("--------------------------------------------");
-            // The "Free" figures printed here are the used and total sectors, not FreeSec.
-            Console.WriteLine("{0} Files ({1:#,0}/{2:#,0}) Bytes ({3}/{4}) Sectors Free", FileCount, (SectorCount * 256), (MaxTrk*MaxSec*256), SectorCount, (MaxTrk*MaxSec));
+            Console.WriteLine("{0} Files ({1:#,0}/{2:#,0}) Bytes ({3}/{4}) Sectors Free", FileCount, (FreeSec * 256), (MaxTrk*MaxSec*256), FreeSec, (MaxTrk*MaxSec));
         }
 
         /// <summary>
