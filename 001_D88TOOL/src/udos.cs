@@ -48,8 +48,8 @@ namespace D88TOOL {
         public static int MaxTrk;
         public static int MaxSec;
         /// <summary>
-        /// Total sectors minus those used by listed files. It is set only by EnumFiles and is not
-        /// updated when entries are removed later.
+        /// Total sectors minus those used by listed files. It is set by EnumFiles, and UDOSAddFile
+        /// gives back the sectors of the same-name file it replaces.
         /// </summary>
         public static int FreeSec;
 
@@ -327,31 +327,33 @@ namespace D88TOOL {
         /// </summary>
         /// <param name="SrcDsk">ディスクイメージ</param>
         /// <param name="ShortName">ファイル名</param>
-        /// <returns>見つからなければ空の配列</returns>
+        /// <returns>見つからなければ空の配列, 読み込みできなければnull</returns>
         private static int[] FindFile(byte[] SrcDsk, string ShortName) {
             // ファイル内を探す.
             int[] ret = new int[0];
 
             if (! EnumFiles(SrcDsk)) {
-                return ret;
+                return null;
             }
             if (! ReadAllFiles(SrcDsk)) {
-                return ret;
+                return null;
             }
-            ShortName = ShortName.Replace(" ", "");
+            // A name with no extension is compared without its dot, as EnumFiles lists an entry
+            // whose extension starts with 0 without one.
+            ShortName = ShortName.Replace(" ", "").TrimEnd('.');
 
             List<int> FileNameList = new List<int>();
 
             // アスタリスク指定があれば
             if (ShortName.IndexOf( "*" ) != -1 || ShortName.IndexOf( "?" ) != -1 ) {
                 // Only * and ? become regex wildcards, and all other characters are escaped. The
-                // pattern is not anchored, so a match may occur anywhere in the name.
+                // pattern is anchored, so it must match the whole name.
                 var regex = System.Text.RegularExpressions.Regex.Escape(ShortName);
                 regex = regex.Replace( @"\*", ".*?");
-                regex = regex.Replace( @"\?", ".");
+                regex = "^" + regex.Replace( @"\?", ".") + "$";
                 for (int i = 0; i < FileCount; i++) {
                     // 半角スペースは除外して検索する.
-                    if (System.Text.RegularExpressions.Regex.Match(DS[i].FileName.Replace(" ", ""), regex).Success) {
+                    if (System.Text.RegularExpressions.Regex.Match(DS[i].FileName.Replace(" ", "").TrimEnd('.'), regex).Success) {
                         FileNameList.Add(i);
                     }
                 }
@@ -359,7 +361,7 @@ namespace D88TOOL {
             else {
                 for (int i = 0; i < FileCount; i++) {
                     // 半角スペースは除外して検索する.
-                    if (DS[i].FileName.Replace(" ", "") == ShortName) {
+                    if (DS[i].FileName.Replace(" ", "").TrimEnd('.') == ShortName) {
                         FileNameList.Add(i);
                     }
                 }
@@ -445,7 +447,7 @@ namespace D88TOOL {
             }
 
             // The padded ext is never empty, so the dot is always added. A name with no extension
-            // still matches because FindFile removes the spaces.
+            // still matches because FindFile removes the spaces and the trailing dot.
             string fn = string.Format("{0,-8}", System.IO.Path.GetFileNameWithoutExtension(GetShortPath(FileName)).ToUpper());
             string ext = string.Format("{0,-3}", System.IO.Path.GetExtension(GetShortPath(FileName)).Replace(".", "").ToUpper());
             if (ext != "") {
@@ -453,6 +455,10 @@ namespace D88TOOL {
             }
 
             int[] fp = FindFile(SrcDsk, fn);
+            if (fp == null) {
+                Console.WriteLine("{0} 読み込みできませんでした.", DiskName);
+                return;
+            }
             if (fp.Length == 0) {
                 Console.WriteLine("ファイルが見つかりませんでした.");
                 return;
@@ -553,8 +559,13 @@ namespace D88TOOL {
 
             // 同名ファイルがあれば削除する.
             int[] fp = FindFile(SrcDsk, fn);
+            if (fp == null) {
+                Console.WriteLine("{0} 読み込みできませんでした.", DiskName);
+                return;
+            }
             if (fp.Length != 0) {
                 for (int j = fp.Length - 1; j >= 0; j--) {
+                    FreeSec += (DS[fp[j]].FileSize + 255) >> 8;
                     DS.RemoveAt(fp[j]);
                     AllFile.RemoveAt(fp[j]);
                 }
@@ -572,8 +583,7 @@ namespace D88TOOL {
             else {
                 sec += 1;
             }
-            // FreeSec was counted before any same-name file was removed, so the sectors of the
-            // file being replaced are not counted as free.
+            // FreeSec includes the sectors of any same-name file removed above.
             if (sec > FreeSec) {
                 Console.WriteLine("{0} : 空き容量がありません.", FileName);
                 return;
@@ -841,6 +851,7 @@ namespace D88TOOL {
 
             // ディレクトリを書き込む.
             if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirSector, SectorN, 0, 12, (int)imgtype, 1)) {
+                Console.WriteLine("書き込みできませんでした.");
                 return;
             }
 
