@@ -20,7 +20,7 @@ namespace Tests
             var lines = new List<string>
             {
                 "10 CLEAR ,&HDBFF",
-                "100 LOCATE 5,3:PRINT \"" + name + "\"",
+                "100 LOCATE 5,3:LOCATE 3,1:LOCATE 5,2:LOCATE 4,1:PRINT \"" + name + "\"",
                 "200 LINE (0,0)-(100,50),7",
                 "840 PRINT \"NEXT\"",
             };
@@ -88,7 +88,8 @@ namespace Tests
             Tape(dir["3dGolfSimulation.t88"], t =>
             {
                 t.AddBasic("GSOUT", N8xBasText.TextToN8x(Source("GSOUT"), Basic.N88, 0, true));
-                t.AddBasic("GSIN", N8xBasText.TextToN8x(Source("GSIN"), Basic.N88, 0, true));
+                // GSIN ends with just the nine zero bytes that end a program, at the end of the data.
+                t.AddBasic("GSIN", N8xBasText.TextToN8x(Source("GSIN"), Basic.N88, 0, true)[..^3]);
             });
             if (tpaint)
             {
@@ -127,10 +128,10 @@ namespace Tests
             Assert.Equal(File.ReadAllLines(dir["work/GS_LOADER_OUT_MK2.txt"]), N8xBasText.N8xToStringText(mk2[0].Data, Basic.N80));
             Assert.Equal(File.ReadAllLines(dir["work/GS_LOADER_IN_SR.txt"]), N8xBasText.N8xToStringText(sr[5].Data, Basic.N80sr));
             string[] main = N8xBasText.N8xToStringText(mk2[4].Data, Basic.N80);
-            Assert.Equal(new[] { "10 CLEAR 100,&HE36F", "100 LOCATE 4,3:PRINT \"GSOUT\"", "200 CMD HLINE (0,0)-(100,50),7",
+            Assert.Equal(new[] { "10 CLEAR 100,&HE36F", "100 LOCATE 4,3:LOCATE 2,1:LOCATE 4,2:LOCATE 3,1:PRINT \"GSOUT\"", "200 CMD HLINE (0,0)-(100,50),7",
                 "840 KEY 1,\"cload\"+CHR$(34)+\"GSIN\"+CHR$(13)+\"run\"+CHR$(13)" }, main);
             main = N8xBasText.N8xToStringText(sr[4].Data, Basic.N80sr);
-            Assert.Equal(new[] { "10 CLEAR 100,&HE3EF", "100 LOCATE 4,3:PRINT \"GSOUT\"", "200 LINE (0,0)-(100,50),7",
+            Assert.Equal(new[] { "10 CLEAR 100,&HE3EF", "100 LOCATE 4,3:LOCATE 2,1:LOCATE 4,2:LOCATE 3,1:PRINT \"GSOUT\"", "200 LINE (0,0)-(100,50),7",
                 "840 KEY 1,\"cload\"+CHR$(34)+\"GSIN\"+CHR$(13)+\"run\"+CHR$(13)" }, main);
 
             Assert.Equal("840 KEY 1,\"run\"+CHR$(34)+\"GSIN\"+CHR$(13)", N8xBasText.N8xToStringText(File.ReadAllBytes(dir["work/MAINGSOUT"]), Basic.N80)[3]);
@@ -179,13 +180,14 @@ namespace Tests
         {
             string[] text =
             {
-                "10 A=5:B=200:C=1000:D=&HFF:E=&O17:F=1.5:G=3!",
+                "10 A=5:B=200:C=1000:D=&HFF:E=&O17:F=1.5:G=3!:H=0!",
                 "20 DATA 1,ABC,&H10",
                 "30 REM A=1:GOTO 10",
                 "40 PRINT \"X\" 'COMMENT",
                 "50 IF A THEN 10 ELSE 20",
                 "60 GOSUB 30:GOTO 10",
                 "70 PRINT \"`80`E0\"",
+                "80 DATA 1,2 'NOTE",
             };
             foreach (Basic type in Enum.GetValues<Basic>())
             {

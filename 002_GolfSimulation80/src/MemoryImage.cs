@@ -76,9 +76,9 @@ namespace GolfSimulation80
 
         public bool Equals(byte[] buf, string fileName, int startAddress, int endAddress)
         {
-            // Only returns false here when all three values differ; otherwise the byte comparison
-            // below decides.
-            if ((fileName != FileName) && (startAddress != StartAddress) && (endAddress != EndAddress))
+            // Returns false here when any of the three values differs; otherwise the byte
+            // comparison below decides.
+            if ((fileName != FileName) || (startAddress != StartAddress) || (endAddress != EndAddress))
                 return false;
             for (int i = startAddress; i <= endAddress; i++)
                 if (dat[i] != buf[i]) return false;

@@ -1007,7 +1007,7 @@ namespace GolfSimulation80
                     // as a plain character.
                     if (info.Name == "OUT")
                     {
-                        if (line[info.Name.Length] == 'T')
+                        if (GetChar(line, info.Name.Length) == 'T')
                         {
                             break;
                         }
@@ -1081,13 +1081,16 @@ namespace GolfSimulation80
         /// </summary>
         private static int SetDataChar(string line)
         {
-            // A "'" inside DATA is written with the 3A 8F prefix the decoder expects before a
-            // comment mark. It also ends DATA mode.
+            // A "'" inside DATA is written as the comment token with the 3A 8F prefix the decoder
+            // expects before it. It ends DATA mode and starts comment mode.
             if (line[0] == '\'')
             {
                 buf[pos++] = 0x3a;
                 buf[pos++] = 0x8f;
+                buf[pos++] = codeComment;
                 isData = false;
+                isComment = true;
+                return 1;
             }
             else
             {
@@ -1566,7 +1569,7 @@ namespace GolfSimulation80
                 // decimal places.
                 case 0x1d:
                     float sngVal = GetSingle(bas);
-                    string txt = sngVal.ToString("#.#####");
+                    string txt = sngVal == 0 ? "0" : sngVal.ToString("#.#####");
                     AddText(txt + (txt.Contains(".") ? "" : "!"));
                     break;
                 case 0x1e:
@@ -1602,6 +1605,12 @@ namespace GolfSimulation80
             byte[] work = new byte[4];
             Array.Copy(bas, pos, work, 0, 4);
             pos += 4;
+            // An exponent byte of 0 is zero, as GetN88Single writes it.
+            if (work[3] == 0)
+            {
+                return 0;
+            }
+
             int x = work[2] & 0x80;
             work[3] -= 2;
             work[2] = (byte)((work[2] & 0x7f) | ((work[3] << 7) & 0x80));

@@ -702,7 +702,6 @@ namespace GolfSimulation80
             #region LOCATE
             // LOCATE n -> LOCATE n-1
             int ps = text.IndexOf("LOCATE");
-            int oldPos = -1;
             while (ps >= 0)
             {
                 string s = text.Substring(ps);
@@ -712,7 +711,7 @@ namespace GolfSimulation80
                 int p2 = s.IndexOf('+', 6);
                 if (p2 >= 0)
                 {
-                    p1 = Math.Min(p1, p2);
+                    p1 = p1 < 0 ? p2 : Math.Min(p1, p2);
                 }
                 if (p1 >= 0)
                 {
@@ -722,20 +721,17 @@ namespace GolfSimulation80
                 int pos;
                 if (int.TryParse(s2, out pos))
                 {
-                    // A literal of 0 is left alone, and one equal to the previous rewritten value
-                    // is skipped because Replace has already changed every copy of that text.
-                    if (pos > 0 && pos != oldPos)
+                    // A literal of 0 is left alone. Only this occurrence is rewritten.
+                    if (pos > 0)
                     {
                         pos -= 1;
-                        text = text.Replace(s, "LOCATE " + pos.ToString());
+                        text = text.Remove(ps, s.Length).Insert(ps, "LOCATE " + pos.ToString());
                     }
-                    oldPos = pos;
                 }
                 else
                 {
-                    // Appends "-1" to the whole non-literal argument; Replace affects every
-                    // identical occurrence in the line.
-                    text = text.Replace(s, s + "-1");
+                    // Appends "-1" to the whole non-literal argument of this occurrence.
+                    text = text.Insert(ps + s.Length, "-1");
                 }
                 // Continues after the current keyword so the rewritten text is not matched again.
                 ps = text.IndexOf("LOCATE", ps + 6);

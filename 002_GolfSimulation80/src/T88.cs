@@ -108,7 +108,7 @@ namespace GolfSimulation80
 
             // After the conversion, pos marks the end of the data and length resets to the start
             // of it.
-            this.pos = this.length;
+            this.pos = newLength;
             this.dat = newDat;
             this.length = 0;
         }
@@ -150,7 +150,7 @@ namespace GolfSimulation80
             {
                 if (dat[length] == 0x00) nul++; else nul = 0;
                 length++;
-                if (length >= pos) return false;
+                if (nul < 9 && length >= pos) return false;
             }
 
             basic.FileName = fileName;
