@@ -48,7 +48,7 @@ namespace GolfSimulation80
                 return this.EndAddress - this.StartAddress + 1;
             }
         }
-        public bool Idendical { get => _identical; set => _identical = value; }
+        public bool Identical { get => _identical; set => _identical = value; }
 
         public byte GetData(int address)
         {

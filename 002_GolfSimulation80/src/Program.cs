@@ -107,21 +107,21 @@ namespace GolfSimulation80
                     else if(data.StartsWith("DATA"))
                     {
                         // fHY,fHX,n([1-6]/36)
-                        foreach (string hex in data.Substring(4).Split(','))
+                        foreach (string number in data.Substring(4).Split(','))
                         {
-                            float fv = float.Parse(hex.EndsWith("m") ? hex.Substring(0, hex.Length - 1) : hex);
+                            float fv = float.Parse(number.EndsWith("m") ? number.Substring(0, number.Length - 1) : number);
                             byte[] n88 = N8xBasText.GetN88Single(fv);
 
                             // Compressing N88-BASIC Float format
-                            byte exponent;
+                            byte zeroCount;
                             // Counts leading zero bytes of the N88 single; stops at the array
                             // length so an all-zero value cannot overrun.
-                            for (exponent = 0; exponent < n88.Length && n88[exponent] == 0; exponent++);
-                            gsInfo.msdat.WriteByte((byte)(exponent + 1));
+                            for (zeroCount = 0; zeroCount < n88.Length && n88[zeroCount] == 0; zeroCount++);
+                            gsInfo.msdat.WriteByte((byte)(zeroCount + 1));
                             // Each value is stored as a count byte (leading zero bytes + 1)
                             // followed by the remaining bytes; e.g. 00 00 12 34 becomes 03 12 34,
                             // and a value with no leading zero bytes takes all 5 bytes.
-                            gsInfo.msdat.Write(n88, exponent, 4 - exponent);
+                            gsInfo.msdat.Write(n88, zeroCount, 4 - zeroCount);
                         }
                     }
                 }
@@ -305,38 +305,38 @@ namespace GolfSimulation80
             var t88 = new T88();
             t88.Open("tpaint2");
 
-            var tmp = new MemoryImage();
-            int adr, len;
-            while (t88.ReadMachine(tmp.GetBuffer(), out adr, out len))
+            var memory = new MemoryImage();
+            int adr, endAdr;
+            while (t88.ReadMachine(memory.GetBuffer(), out adr, out endAdr))
             {
-                // Only a block that starts at or below 0x8800 and is at least 0xADFF bytes long is
-                // taken; the image is patched in place and then 0x2600 bytes are cut from its
-                // start address.
-                if (adr <= 0x8800 && len >= 0xADFF)
+                // Only a block that starts at or below 0x8800 and ends at or above 0xADFF is taken;
+                // the image is patched in place and then 0x2600 bytes are cut from its start
+                // address.
+                if (adr <= 0x8800 && endAdr >= 0xADFF)
                 {
-                    tmp.PatchOffset16(0x8816, -0xA5E);
-                    tmp.PatchOffset16(0x8826, -0xA5E);
-                    tmp.PatchOffset16(0x8836, -0xA5E);
+                    memory.PatchOffset16(0x8816, -0xA5E);
+                    memory.PatchOffset16(0x8826, -0xA5E);
+                    memory.PatchOffset16(0x8836, -0xA5E);
                     // Overwrites bytes at 0x88F9 with a fixed Z80 sequence of OUT and JP
                     // instructions.
-                    tmp.Patch08(0x88F9, 0x3E, 0x10, 0xD3, 0xE2, 0xC3, 0x66, 0x5C);
-                    tmp.ProgOffset = -0x64CE;
+                    memory.Patch08(0x88F9, 0x3E, 0x10, 0xD3, 0xE2, 0xC3, 0x66, 0x5C);
+                    memory.ProgOffset = -0x64CE;
                     for (int i = 0; i < 9; ++i)
-                        tmp.PatchOffset16(0xEDCE + i * 3 + 1, -0xA5E);
+                        memory.PatchOffset16(0xEDCE + i * 3 + 1, -0xA5E);
 
-                    tmp.PatchOffset16(0xEDED, -0xA5E);
+                    memory.PatchOffset16(0xEDED, -0xA5E);
                     for (int i = 0; i < 4; ++i)
                     {
-                        tmp.PatchOffset16(0xEE01 + i * 9 + 1, -0xA5E);
-                        tmp.PatchOffset16(0xEE01 + i * 9 + 7, -0xA5E);
+                        memory.PatchOffset16(0xEE01 + i * 9 + 1, -0xA5E);
+                        memory.PatchOffset16(0xEE01 + i * 9 + 7, -0xA5E);
                     }
-                    tmp.PatchOffset16(0xEE27, -0xA5E);
-                    tmp.PatchOffset16(0xEE32, -0xA5E);
-                    tmp.PatchOffset16(0xEE38, -0xA5E);
-                    tmp.PatchOffset16(0xEE3E, -0xA5E);
-                    tmp.PatchOffset16(0xEE41, -0xA5E);
-                    tmp.PatchOffset16(0xEE45, -0xA5E);
-                    tmp.ProgOffset = 0x4200;
+                    memory.PatchOffset16(0xEE27, -0xA5E);
+                    memory.PatchOffset16(0xEE32, -0xA5E);
+                    memory.PatchOffset16(0xEE38, -0xA5E);
+                    memory.PatchOffset16(0xEE3E, -0xA5E);
+                    memory.PatchOffset16(0xEE41, -0xA5E);
+                    memory.PatchOffset16(0xEE45, -0xA5E);
+                    memory.ProgOffset = 0x4200;
                     var list = new int[]
                     {
                         0x4806,0x481A,0x4954,0x495A,0x496B,0x498F,
@@ -355,12 +355,12 @@ namespace GolfSimulation80
                     // Each listed address is an instruction whose 16-bit operand starts one byte
                     // later.
                     foreach (var v in list)
-                        tmp.PatchOffset16(v + 1, -0xA5E);
+                        memory.PatchOffset16(v + 1, -0xA5E);
 
                     byte[] tpaint = new byte[0x2600];
                     // Copies from the block's load address, so adr must be the same as the offset
                     // in the buffer.
-                    Array.Copy(tmp.GetBuffer(), adr, tpaint, 0, tpaint.Length);
+                    Array.Copy(memory.GetBuffer(), adr, tpaint, 0, tpaint.Length);
                     return tpaint;
                 }
             }
@@ -862,16 +862,16 @@ namespace GolfSimulation80
             img.Patch08(0x8024, 0xC9);
             // The contents of GS_SUB.bin are written at 0x8025, right after the RET placed at
             // 0x8024.
-            var ax40 = Common.ReadBinaryFile(GetWorkPath("GS_SUB.bin"));
-            img.Patch08(0x8025, ax40);
+            var gsSub = Common.ReadBinaryFile(GetWorkPath("GS_SUB.bin"));
+            img.Patch08(0x8025, gsSub);
 
             // Patch binary for 0xE410 (Change lable and floating point subroutine positions)
             img.ProgOffset = -0x7F30;
-            byte[] asd = BitConverter.GetBytes(ReadDataPos);
+            byte[] readDataPosBytes = BitConverter.GetBytes(ReadDataPos);
             // The two-byte little-endian address ReadDataPos goes into both address operands of
             // readSub, at offsets 2 and 24.
-            Array.Copy(asd, 0, readSub, 2, 2);
-            Array.Copy(asd, 0, readSub, 24, 2);
+            Array.Copy(readDataPosBytes, 0, readSub, 2, 2);
+            Array.Copy(readDataPosBytes, 0, readSub, 24, 2);
             img.Patch08(0x8000, readSub);
             PatchMachineCode(img, 0xF0A8, 0x240F, 0x2412, 0x2541);
         }
@@ -896,9 +896,9 @@ namespace GolfSimulation80
 
             // Patch binary for 0xE410 (Change lable and floating point subroutine positions)
             img.ProgOffset = -0x7DC0;
-            byte[] asd = BitConverter.GetBytes(ReadDataPos);
-            Array.Copy(asd, 0, readSub, 2, 2);
-            Array.Copy(asd, 0, readSub, 24, 2);
+            byte[] readDataPosBytes = BitConverter.GetBytes(ReadDataPos);
+            Array.Copy(readDataPosBytes, 0, readSub, 2, 2);
+            Array.Copy(readDataPosBytes, 0, readSub, 24, 2);
             img.Patch08(0x8000, readSub);
 
             // PSET

@@ -350,7 +350,7 @@ namespace GolfSimulation80
         {
             byte[] bin = new byte[0x10000];
             int adr = 0;
-            Action<byte> bd = x =>
+            Action<byte> addByte = x =>
             {
                 bin[adr] = x;
                 adr++;
@@ -359,32 +359,32 @@ namespace GolfSimulation80
             this.AddSpace(0x1c20);
             this.AddMark(2400);
 
-            bd(0x3A);
+            addByte(0x3A);
             byte[] adrB = BitConverter.GetBytes(address);
             // The address is written high byte first, as ReadMachine expects.
-            bd(adrB[1]);
-            bd(adrB[0]);
-            bd(CalcSum(adrB, 0, 2, 0));
+            addByte(adrB[1]);
+            addByte(adrB[0]);
+            addByte(CalcSum(adrB, 0, 2, 0));
 
             while (size > 0)
             {
-                bd(0x3a);
+                addByte(0x3a);
                 // Records are limited to 255 bytes because their length must fit in one byte.
                 int s = (size < 255) ? size : 255;
-                bd((byte)s);
+                addByte((byte)s);
                 for (int i = 0; i < s; i++)
                 {
-                    bd(val[top + i]);
+                    addByte(val[top + i]);
                 }
-                bd(CalcSum(val, top, s, s));
+                addByte(CalcSum(val, top, s, s));
                 top += s;
                 size -= s;
             }
 
             // Terminating record: a zero length and a zero checksum byte.
-            bd(0x3a);
-            bd(0);
-            bd(0);
+            addByte(0x3a);
+            addByte(0);
+            addByte(0);
 
             byte[] cmd = new byte[adr];
             Array.Copy(bin, 0, cmd, 0, adr);
