@@ -101,8 +101,7 @@ namespace GolfSimulation80
 
         public void Patch08(int addr, params byte[] val)
         {
-            int[] v = val.Select(x => (int)x).ToArray();
-            Patch08(addr, v);
+            Patch08(addr, val.Select(x => (int)x).ToArray());
         }
 
         public void Patch08(int addr,params int[] val)

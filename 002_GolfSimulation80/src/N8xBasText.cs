@@ -966,8 +966,7 @@ namespace GolfSimulation80
                 dat.WriteByte(0);
             }
 
-            byte[] ret = dat.ToArray();
-            return ret;
+            return dat.ToArray();
         }
 
         /// <summary>
@@ -1055,7 +1054,7 @@ namespace GolfSimulation80
         private static void SetChar(string line)
         {
             byte[] work = new byte[1];
-            _ = Common.sjis.GetBytes(line, 0, 1, work, 0);
+            Common.sjis.GetBytes(line, 0, 1, work, 0);
             buf[pos++] = work[0];
         }
 

@@ -47,7 +47,7 @@ namespace GolfSimulation80
             gsInfo.CreateT88();
 
             var t88 = new T88();
-            t88.Open("3dGolfSimulation");
+            t88.Open(Common.PackageFileName);
 
             T88.BasicData data;
             while (t88.TryGetBasic(out data))
@@ -176,9 +176,8 @@ namespace GolfSimulation80
             };
             gsInfo.bin802 = new byte[48 + gsInfo.bin2.Length - 576];
             bin1Header.CopyTo(gsInfo.bin802, 0);
-            // 58432 is 0xE440, the address where the relocated part of bin2 was placed in the flat
-            // image.
-            Array.Copy(flatImage, 58432, gsInfo.bin802, 48, gsInfo.bin2.Length - 576);
+            // 0xE440 is the address where the relocated part of bin2 was placed in the flat image.
+            Array.Copy(flatImage, 0xE440, gsInfo.bin802, 48, gsInfo.bin2.Length - 576);
 
             CreateTapeImage80mkII(fileName, gsInfo, loadBinary, 0xE410);
 
@@ -240,7 +239,7 @@ namespace GolfSimulation80
             };
             gsInfo.bin802 = new byte[48 + gsInfo.bin2.Length - 576];
             bin1Header.CopyTo(gsInfo.bin802, 0);
-            Array.Copy(flatImage, 58432, gsInfo.bin802, 48, gsInfo.bin2.Length - 576);
+            Array.Copy(flatImage, 0xE440, gsInfo.bin802, 48, gsInfo.bin2.Length - 576);
 
             CreateTapeImage80SR(fileName, gsInfo, loadBinary, 0xE410);
         }
@@ -281,7 +280,7 @@ namespace GolfSimulation80
         private static byte[] LoadGturbo()
         {
             var t88 = new T88();
-            t88.Open("gturbo");
+            t88.Open(Common.GturboFileName);
 
             T88.BasicData data;
             while (t88.TryGetBasic(out data))
@@ -303,7 +302,7 @@ namespace GolfSimulation80
         private static byte[] LoadTpaint()
         {
             var t88 = new T88();
-            t88.Open("tpaint2");
+            t88.Open(Common.TpaintFileName);
 
             var memory = new MemoryImage();
             int adr, endAdr;
@@ -942,7 +941,7 @@ namespace GolfSimulation80
 
         private static string GetWorkPath(string fileName)
         {
-            return Path.Combine("work", fileName);
+            return Path.Combine(Common.WorkPath, fileName);
         }
     }
 }
