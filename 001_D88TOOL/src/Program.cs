@@ -110,7 +110,7 @@ namespace D88TOOL
                 }
                 // The D88 calls number disks from 1, while users type 0; the success message
                 // subtracts 1 again.
-                Paste2(diskname, infile, diskno + 1, trkno, secno, 1, opt);
+                PasteSectors(diskname, infile, diskno + 1, trkno, secno, 1, opt);
                 return;
             }
             if (args.Length == 6)
@@ -180,9 +180,9 @@ namespace D88TOOL
             return type;
         }
 
-        private static void Paste2(string diskname, string infile, int diskno, int trkno, int secno, int NSize, string opt)
+        private static void PasteSectors(string diskname, string infile, int diskno, int trkno, int secno, int NSize, string opt)
         {
-            if (!FileAccesible(diskname))
+            if (!FileAccessible(diskname))
             {
                 Console.WriteLine("ファイルにアクセスできません.");
                 return;
@@ -477,7 +477,7 @@ namespace D88TOOL
         private static void PasteBAS(string diskname, string infile, string Op, int Address, int NSize)
         {
             Encoding sjis = Encoding.GetEncoding("Shift_JIS");
-            if (!FileAccesible(diskname))
+            if (!FileAccessible(diskname))
             {
                 Console.WriteLine("ファイルにアクセスできません");
                 return;
@@ -799,7 +799,7 @@ namespace D88TOOL
         private static bool KillBAS(string diskname, string infile, int NSize)
         {
             Encoding sjis = Encoding.GetEncoding("Shift_JIS");
-            if (!FileAccesible(diskname))
+            if (!FileAccessible(diskname))
             {
                 Console.WriteLine("ファイルにアクセスできません");
                 return false;
@@ -937,7 +937,7 @@ namespace D88TOOL
         private static void FilesP6BAS(string diskname, int NSize)
         {
             Encoding sjis = Encoding.GetEncoding("Shift_JIS");
-            if (!FileAccesible(diskname))
+            if (!FileAccessible(diskname))
             {
                 Console.WriteLine("ファイルにアクセスできません");
                 return;
@@ -1075,7 +1075,7 @@ namespace D88TOOL
         /// Succeeds only if the file can be opened for reading and writing and one read completes.
         /// A missing or locked file gives false.
         /// </summary>
-        private static bool FileAccesible(string filename)
+        private static bool FileAccessible(string filename)
         {
             byte[] buf = new byte[1];
             try
@@ -1109,7 +1109,7 @@ namespace D88TOOL
                 Console.WriteLine("トラックは 0-39(1D) または 0-79(1DD/2D) を指定してください.");
                 return;
             }
-            if (!FileAccesible(diskname))
+            if (!FileAccessible(diskname))
             {
                 Console.WriteLine("ファイルにアクセスできません.");
                 return;
