@@ -95,18 +95,18 @@ namespace D88TOOL {
             // If both the 1D and 1DD probes below match, the later 1DD check wins because it
             // overwrites imgtype. MaxTrk and MaxSec keep their 40/16 defaults until a probe
             // succeeds.
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0) == 80) {
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D) == 80) {
                 // 2D format
                 imgtype = DiskType.Disk2D; MaxTrk = 80; MaxSec = 16;
             }
             else {
                 // トラック1,セクタ1が1Dか.
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 40) {
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D) == 40) {
                     // 1D format
                     imgtype = DiskType.Disk1D; MaxTrk = 40; MaxSec = 16;
                 }
                 // トラック1,セクタ1が1DDか.
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 80) {
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D) == 80) {
                     // 1DD format
                     imgtype = DiskType.Disk1DD; MaxTrk = 80; MaxSec = 16;
                 }
@@ -123,7 +123,7 @@ namespace D88TOOL {
             for (k = 0; k < 5; k++) {
                 // ptr points at the sector record. The data starts 16 bytes further on, past the
                 // D88 sector header, which is why every offset below adds 16.
-                int ptr = D88CS.D88.D88GetSector(ref SrcDsk, SectorN, 0, 12 + k, (int)imgtype, SectorN);
+                int ptr = D88CS.D88.D88GetSector(ref SrcDsk, 1, 0, 12 + k, (int)imgtype, SectorN);
                 if( ptr == -1) {
                     return false;
                 }
@@ -176,18 +176,18 @@ namespace D88TOOL {
             // ディスクの種類を確認する.
             MaxTrk = 40; MaxSec = 16;
             DiskType imgtype = DiskType.Unknown;
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0) == 80) {
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D) == 80) {
                 // 2D format
                 imgtype = DiskType.Disk2D; MaxTrk = 80; MaxSec = 16;
             }
             else {
                 // トラック1,セクタ1が1Dか.
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 40) {
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D) == 40) {
                     // 1D format
                     imgtype = DiskType.Disk1D; MaxTrk = 40; MaxSec = 16;
                 }
                 // トラック1,セクタ1が1DDか.
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 80) {
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D) == 80) {
                     // 1DD format
                     imgtype = DiskType.Disk1DD; MaxTrk = 80; MaxSec = 16;
                 }
@@ -211,7 +211,7 @@ namespace D88TOOL {
                 byte[] cluster = new byte[256 * sect];
                 int ptr = 0;
                 for(int j=0;j<sect;j++) {
-                    ptr = D88CS.D88.D88GetSector(ref SrcDsk, SectorN, trk, sec, (int)imgtype, SectorN);
+                    ptr = D88CS.D88.D88GetSector(ref SrcDsk, 1, trk, sec, (int)imgtype, SectorN);
                     if (ptr == -1) {
                         return false;
                     }
@@ -245,18 +245,18 @@ namespace D88TOOL {
 
             // ディスクの種類を確認する.
             DiskType imgtype = DiskType.Unknown;
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0) == 80) {
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D) == 80) {
                 // 2D format
                 imgtype = DiskType.Disk2D; MaxTrk = 80; MaxSec = 16;
             }
             else {
                 // トラック1,セクタ1が1Dか.
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 40) {
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D) == 40) {
                     // 1D format
                     imgtype = DiskType.Disk1D; MaxTrk = 40; MaxSec = 16;
                 }
                 // トラック1,セクタ1が1DDか.
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 80) {
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D) == 80) {
                     // 1DD format
                     imgtype = DiskType.Disk1DD; MaxTrk = 80; MaxSec = 16;
                 }
@@ -273,7 +273,7 @@ namespace D88TOOL {
             int trk = 1;
             int sec = 1;
             for(int i=0;i<AllFile.Count;i++) {
-                var file = AllFile[i].ToArray();
+                var file = AllFile[i];
                 int sect = DS[i].FileSize >> 8;
                 if ((DS[i].FileSize % 256) == 0) {
                     sect += 0;
@@ -282,7 +282,7 @@ namespace D88TOOL {
                     sect += 1;
                 }
 
-                if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref file, SectorN, trk, sec, (int)imgtype, SectorN)) {
+                if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref file, 1, trk, sec, (int)imgtype, SectorN)) {
                     return false;
                 }
 
@@ -314,7 +314,7 @@ namespace D88TOOL {
             }
 
             // ディレクトリを書き込む.
-            if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirSector, 1, 0, 12, (int)imgtype, 1)) {
+            if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirSector, 1, 0, 12, (int)imgtype, SectorN)) {
                 return false;
             }
 
@@ -496,15 +496,8 @@ namespace D88TOOL {
             if (! System.IO.Directory.Exists(dir)) {
                 return ret;
             }
-            var wInfo = new System.Collections.ArrayList();
             // Searches subdirectories too. The pattern follows Directory.GetFiles wildcard rules.
-            string[] files = System.IO.Directory.GetFiles(dir, file, System.IO.SearchOption.AllDirectories);
-            foreach(var f in files) {
-                wInfo.Add(f);
-            }
-            ret = new string[wInfo.Count];
-            wInfo.CopyTo(ret);
-            return ret;
+            return System.IO.Directory.GetFiles(dir, file, System.IO.SearchOption.AllDirectories);
         }
 
         /// <summary>
@@ -758,18 +751,18 @@ namespace D88TOOL {
             // ディスクの種類を確認する.
             MaxTrk = 40; MaxSec = 16;
             DiskType imgtype = DiskType.Unknown;
-            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0) == 80) {
+            if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk2D) == 80) {
                 // 2D format
                 imgtype = DiskType.Disk2D; MaxTrk = 80; MaxSec = 16;
             }
             else {
                 // トラック1,セクタ1が1Dか.
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 40) {
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D) == 40) {
                     // 1D format
                     imgtype = DiskType.Disk1D; MaxTrk = 40; MaxSec = 16;
                 }
                 // トラック1,セクタ1が1DDか.
-                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, SectorN, 0x60) == 80) {
+                if (D88CS.D88.D88GetTrackCount(ref SrcDsk, 1, (int)DiskType.Disk1D) == 80) {
                     // 1DD format
                     imgtype = DiskType.Disk1DD; MaxTrk = 80; MaxSec = 16;
                 }
@@ -813,7 +806,7 @@ namespace D88TOOL {
                 if ((SrcFile.Length % 256) != 0) {
                     sec++;
                 }
-                if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref SrcFile, SectorN, Trk, Sec,(int)imgtype, SectorN)) {
+                if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref SrcFile, 1, Trk, Sec,(int)imgtype, SectorN)) {
                     Console.WriteLine("書き込みできませんでした.");
                     return;
                 }
@@ -850,7 +843,7 @@ namespace D88TOOL {
             }
 
             // ディレクトリを書き込む.
-            if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirSector, SectorN, 0, 12, (int)imgtype, 1)) {
+            if (! D88CS.D88.D88WriteAllByte(ref SrcDsk, ref DirSector, 1, 0, 12, (int)imgtype, SectorN)) {
                 Console.WriteLine("書き込みできませんでした.");
                 return;
             }
